@@ -237,11 +237,11 @@ namespace IE2OneNote
                 // requested interface.
                 IntPtr pSite = Marshal.GetIUnknownForObject(m_IWebBrowser2);
                 Marshal.QueryInterface(pSite, ref riid, out punk);
-                //release twice, QueryInterface does an AddRef.
-                Marshal.Release(pSite);
+                //release once, and twice when QueryInterface succeeds, as it then does an AddRef.
                 Marshal.Release(pSite);
                 if (!punk.Equals(IntPtr.Zero))
                 {
+                    Marshal.Release(pSite);
                     ppvSite = punk;
                 }
                 else
