@@ -86,13 +86,13 @@ namespace Microsoft.Office.OneNote
 
     public class Position
     {
+        internal readonly int X, Y;
+
         public Position(int x, int y)
         {
             X = x;
             Y = y;
         }
-
-        internal readonly int X, Y;
     }
 
     public static class Application

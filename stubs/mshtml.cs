@@ -79,9 +79,9 @@ namespace mshtml
             get { return new FramesCollection(this); }
         }
 
-        public IEnumerable<IHTMLElement> getElementsByTagName(string v)
+        public IEnumerable<IHTMLElement> getElementsByTagName(string name)
         {
-            return Elements("//" + v.ToLowerInvariant());
+            return Elements("//" + name.ToLowerInvariant());
         }
 
         internal IEnumerable<HTMLElement> Elements(string xpath)
