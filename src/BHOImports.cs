@@ -33,7 +33,7 @@ namespace IE2OneNote
         void SetSite([In, MarshalAs(UnmanagedType.IUnknown)] object pUnkSite);
 
         void GetSite(ref System.Guid riid,
-                     [MarshalAs(UnmanagedType.IUnknown)] out object ppvSite);
+                     out IntPtr ppvSite);
     }
     
     // IOleCommandTarget and structures

@@ -81,21 +81,25 @@ namespace IE2OneNote
                     // first go through and correct all links to use absolute URLs rather than relative URLs
 
                     // images
-                    foreach (IHTMLImgElement img in ntdoc.images)
+                    try
                     {
-                        IHTMLElement el = (IHTMLElement)img;
-                        // Flag 2 asks for the attribute as written in the markup rather than the
-                        // value the browser has already resolved. Images without a src are
-                        // skipped.
-                        string src = (string)el.getAttribute("src", 2);
-                        if (src != null)
+                        foreach (IHTMLImgElement img in ntdoc.images)
                         {
-                            // A new Uri that cannot be parsed throws here, and that is not caught
-                            // inside this block.
-                            Uri tmp = new Uri(srcBase, src);
-                            img.src = tmp.AbsoluteUri;
+                            IHTMLElement el = (IHTMLElement)img;
+                            // Flag 2 asks for the attribute as written in the markup rather than the
+                            // value the browser has already resolved. Images without a src are
+                            // skipped.
+                            string src = (string)el.getAttribute("src", 2);
+                            if (src != null)
+                            {
+                                // A src that cannot be parsed, like a bad href below, shows its
+                                // message and skips the rest of the images.
+                                Uri tmp = new Uri(srcBase, src);
+                                img.src = tmp.AbsoluteUri;
+                            }
                         }
                     }
+                    catch (Exception ex) { System.Windows.Forms.MessageBox.Show(ex.Message); }
                     // outgoing links
                     try
                     {
@@ -227,9 +231,9 @@ namespace IE2OneNote
             m_IWebBrowser2 = this.IEfromSite(m_Site);
         }
 
-        void IObjectWithSite.GetSite(ref Guid riid, out object ppvSite)
+        void IObjectWithSite.GetSite(ref Guid riid, out IntPtr ppvSite)
         {
-            ppvSite = null;
+            ppvSite = IntPtr.Zero;
             if (m_IWebBrowser2 != null)
             {
                 IntPtr punk = IntPtr.Zero;
@@ -237,11 +241,11 @@ namespace IE2OneNote
                 // requested interface.
                 IntPtr pSite = Marshal.GetIUnknownForObject(m_IWebBrowser2);
                 Marshal.QueryInterface(pSite, ref riid, out punk);
-                //release once, and twice when QueryInterface succeeds, as it then does an AddRef.
+                // Releases the IUnknown. The reference that QueryInterface took goes to the caller
+                // with the requested interface.
                 Marshal.Release(pSite);
                 if (!punk.Equals(IntPtr.Zero))
                 {
-                    Marshal.Release(pSite);
                     ppvSite = punk;
                 }
                 else

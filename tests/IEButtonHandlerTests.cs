@@ -6,6 +6,7 @@ namespace IE2OneNote.Tests
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.Runtime.InteropServices;
     using System.Windows.Forms;
     using Example;
     using Microsoft.Win32;
@@ -92,16 +93,26 @@ namespace IE2OneNote.Tests
             Assert.Contains("<TITLE>Second</TITLE>", Clip());
         }
 
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        private delegate int GetSiteCall(IntPtr button, ref Guid riid, out IntPtr site);
+
         [Fact]
         public void GetSiteAnswersOnlyForTheBrowserOnceSet()
         {
             IObjectWithSite button = new IEButtonHandler();
-            Guid browser = typeof(InternetExplorer).GUID, other = Guid.NewGuid();
-            object site;
+            Guid browser = typeof(InternetExplorer).GUID, other = Guid.NewGuid(), withSite = typeof(IObjectWithSite).GUID;
+            IntPtr site, native;
             Assert.Equal(unchecked((int)0x80004005), Assert.ThrowsAny<Exception>(() => button.GetSite(ref browser, out site)).HResult);
             button = Open("<body></body>");
-            button.GetSite(ref browser, out site);
-            Assert.NotEqual(IntPtr.Zero, (IntPtr)site);
+            // As the browser calls it: through the vtable, releasing each pointer it gets.
+            Marshal.QueryInterface(Marshal.GetIUnknownForObject(button), ref withSite, out native);
+            GetSiteCall getSite = (GetSiteCall)Marshal.GetDelegateForFunctionPointer(Marshal.ReadIntPtr(Marshal.ReadIntPtr(native), 4 * IntPtr.Size), typeof(GetSiteCall));
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal(0, getSite(native, ref browser, out site));
+                Assert.IsAssignableFrom<InternetExplorer>(Marshal.GetObjectForIUnknown(site));
+                Marshal.Release(site);
+            }
             Assert.Equal(unchecked((int)0x80004002), Assert.ThrowsAny<Exception>(() => button.GetSite(ref other, out site)).HResult);
         }
 
