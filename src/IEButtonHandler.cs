@@ -264,16 +264,12 @@ namespace IE2OneNote
 
         private InternetExplorer IEfromSite(object Site)
         {
-            IServiceProvider sp;
             Guid g = new Guid("{0002DF05-0000-0000-C000-000000000046}");
-            sp = (IServiceProvider)Site;
+            IServiceProvider sp = (IServiceProvider)Site;
 
-            object o;
             // Uses the same GUID for both the service and the interface asked for. The result is
             // cast straight to InternetExplorer, so a site that does not supply it throws here.
-            object unused = sp.QueryService(ref g, ref g);
-            o = unused;
-            return (InternetExplorer)o;
+            return (InternetExplorer)sp.QueryService(ref g, ref g);
         }
     }
 }
