@@ -175,8 +175,7 @@ namespace IE2OneNote
                         oo.AddContent(nb);
                         oo.AddContent(clip);
                         // Puts the outline at a fixed offset from the page corner.
-                        Position p = new Position(36, 36);
-                        oo.Position = p;
+                        oo.Position = new Position(36, 36);
                         newPage.AddObject(oo);
                         // Commit writes the page before NavigateTo shows it. Any failure in this
                         // block, such as a read-only section, ends in the single message below.
