@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using Microsoft.Win32;
 
 namespace IE2OneNote
 {
@@ -37,11 +36,11 @@ namespace IE2OneNote
     }
     
     // IOleCommandTarget and structures
+    /// <summary>
+    /// Bit flags. QueryStatus combines SUPPORTED and ENABLED.
+    /// </summary>
     public enum OLECMDF : uint
     {
-        /// <summary>
-        /// Bit flags. QueryStatus combines SUPPORTED and ENABLED.
-        /// </summary>
         OLECMDF_SUPPORTED = 1,
         OLECMDF_ENABLED = 2,
         OLECMDF_LATCHED = 4,
@@ -55,11 +54,11 @@ namespace IE2OneNote
         OLECMDTEXTF_STATUS = 2
     }
 
+    /// <summary>
+    /// Exec compares against SHOWHELP to refuse help requests.
+    /// </summary>
     public enum OLECMDEXECOPT : uint
     {
-        /// <summary>
-        /// Exec compares against SHOWHELP to refuse help requests.
-        /// </summary>
         OLECMDEXECOPT_DODEFAULT = 0,
         OLECMDEXECOPT_PROMPTUSER = 1,
         OLECMDEXECOPT_DONTPROMPTUSER = 2,
